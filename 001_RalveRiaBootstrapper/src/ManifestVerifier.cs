@@ -77,10 +77,10 @@ namespace RalveRia.Bootstrapper
             ReadOnlySpan<byte> signatureBytes,
             IReadOnlyDictionary<string, string> trustedPublicKeys)
         {
-            ManifestSignatureBundle bundle;
+            RalveRia.Launcher.Models.PatchManifestSignatureBundle bundle;
             try
             {
-                bundle = JsonSerializer.Deserialize(signatureBytes, BootstrapperJsonContext.Default.ManifestSignatureBundle)
+                bundle = JsonSerializer.Deserialize(signatureBytes, BootstrapperJsonContext.Default.PatchManifestSignatureBundle)
                     ?? throw new InvalidDataException("Podpis manifestu jest pusty.");
             }
             catch (JsonException exception)
