@@ -15,6 +15,8 @@ public sealed partial class GuardPolicy
     public IReadOnlyList<string> RequiredIntegrityFiles { get; init; } = [];
     public IReadOnlyList<string> OptionalIntegrityFiles { get; init; } = [];
     public bool ObserveExternalModules { get; init; }
+    public IReadOnlyList<string> DeniedProcessNames { get; init; } = [];
+    public IReadOnlyList<string> DeniedModuleNames { get; init; } = [];
 
     /// <summary>
     /// Sets only the two file lists, and every other property keeps its default.

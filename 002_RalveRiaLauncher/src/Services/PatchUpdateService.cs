@@ -23,5 +23,9 @@ public enum BundledBootstrapperInstallStatus
     AlreadyCurrent,
     Installed,
     Deferred,
-    Rejected
+    Rejected,
+    Missing,
+    Incompatible,
+    Verified,
+    ReplacedVerified
 }
