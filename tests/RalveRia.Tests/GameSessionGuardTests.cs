@@ -27,7 +27,6 @@ public sealed class GameSessionGuardTests : IDisposable
     {
         var path = _temp.Combine(name);
         File.Copy("/bin/sleep", path);
-        File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserExecute);
         var process = Process.Start(path, "60");
         _processes.Add(process);
         return process;
