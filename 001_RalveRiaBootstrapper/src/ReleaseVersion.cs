@@ -24,11 +24,9 @@ public static class ReleaseVersion
         var numbers = new int[parts.Length];
         for (var index = 0; index < parts.Length; index++)
         {
-            // Digits only, so a sign, a space or any other character is refused; int.TryParse
-            // refuses a number too large for a version part.
-            if (parts[index].Length == 0
-                || !parts[index].All(char.IsAsciiDigit)
-                || !int.TryParse(parts[index], System.Globalization.NumberStyles.None,
+            // NumberStyles.None takes ASCII digits only, so an empty part, a sign, a space or any
+            // other character is refused, as is a number too large for a version part.
+            if (!int.TryParse(parts[index], System.Globalization.NumberStyles.None,
                     System.Globalization.CultureInfo.InvariantCulture, out numbers[index]))
             {
                 return false;

@@ -79,4 +79,11 @@ public sealed class BootstrapperApplicationTests
             Assert.Equal("v1", File.ReadAllText(started).Trim());
         }
     }
+
+    [Fact]
+    public void NativeDialog_ShowsWarningsAndErrorsWithoutThrowing()
+    {
+        NativeDialog.ShowWarning("Ostrzeżenie testowe");
+        NativeDialog.ShowError("Błąd testowy");
+    }
 }

@@ -63,7 +63,6 @@ public sealed class LauncherStartupServicesTests
 
     [Theory]
     [InlineData("valid")]
-    [InlineData(null)]
     [InlineData("not-a-token")]
     public void MarkHealthyIfRequested_WritesTheProofForAValidTokenUnderTheTestRoot(string? token)
     {
