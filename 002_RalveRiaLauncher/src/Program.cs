@@ -2,8 +2,9 @@
  * The launcher's start. It reads launcher.json, takes the single-instance lease and, unless the
  * bootstrapper started it, hands off to the bundled bootstrapper whose SHA-256 the build carries.
  * Otherwise it writes the health proof the bootstrapper may wait for, checks that the client allows
- * launcher-only start, starts the game, guards its session with guard-policy.json and keeps the
- * lease until the game has exited.
+ * launcher-only start, reads guard-policy.json into the session guard, starts the game, guards its
+ * session and keeps the lease until the game has exited. Settings it can't read or that are refused
+ * end the start before the game, as a client it can't prepare does.
  */
 using System.ComponentModel;
 using System.Diagnostics;
@@ -31,9 +32,23 @@ internal static class Program
     private static int Main()
     {
         var baseDirectory = AppContext.BaseDirectory;
-        var config = ReadSettings<LauncherConfig>(Path.Combine(baseDirectory, "launcher.json")) ?? new LauncherConfig();
         var language = LauncherLocalization.NormalizeLanguageCode(CultureInfo.CurrentUICulture.TwoLetterISOLanguageName);
         string Text(string key) => LauncherLocalization.Get(language, key);
+        int PrepareFailed(Exception exception)
+        {
+            Console.Error.WriteLine($"{Text("StartupPrepareFailed")}: {exception.Message} {Text("StartupInstallHint")}");
+            return 1;
+        }
+
+        LauncherConfig config;
+        try
+        {
+            config = ReadSettings<LauncherConfig>(Path.Combine(baseDirectory, "launcher.json")) ?? new LauncherConfig();
+        }
+        catch (Exception exception) when (CannotPrepare(exception))
+        {
+            return PrepareFailed(exception);
+        }
 
         LauncherCompatibilityLease lease;
         try
@@ -63,57 +78,64 @@ internal static class Program
             LauncherBootstrapService.MarkHealthyIfRequested();
 
             var clientDirectory = Path.GetFullPath(Path.Combine(baseDirectory, config.ClientPath));
+            GameSessionGuard guard;
             try
             {
                 LauncherRequirementService.Validate(clientDirectory, config.LauncherMutexName);
+                var policy = JsonSerializer.Deserialize<GuardPolicy>(
+                    File.ReadAllBytes(Path.Combine(baseDirectory, "guard-policy.json")), SettingsOptions) ?? GuardPolicy.CreateDefault();
+                var logPath = Path.Combine(Path.GetDirectoryName(LauncherBootstrapService.GetHealthRoot())!, "guard.log");
+                guard = new GameSessionGuard(policy, new GuardLogService(logPath));
             }
-            catch (Exception exception) when (exception is IOException or InvalidDataException or UnauthorizedAccessException)
+            catch (Exception exception) when (CannotPrepare(exception))
             {
-                Console.Error.WriteLine($"{Text("StartupPrepareFailed")}: {exception.Message} {Text("StartupInstallHint")}");
-                return 1;
+                return PrepareFailed(exception);
             }
 
-            Process game;
-            try
+            using (guard)
             {
-                game = Process.Start(new ProcessStartInfo(Path.Combine(clientDirectory, config.GameExecutable))
+                Process game;
+                try
                 {
-                    WorkingDirectory = clientDirectory,
-                    UseShellExecute = false
-                }) ?? throw new InvalidOperationException();
-            }
-            catch (Exception exception) when (exception is Win32Exception or InvalidOperationException or IOException)
-            {
-                Console.Error.WriteLine(Text("GameLaunchFailed"));
-                return 1;
-            }
+                    game = Process.Start(new ProcessStartInfo(Path.Combine(clientDirectory, config.GameExecutable))
+                    {
+                        WorkingDirectory = clientDirectory,
+                        UseShellExecute = false
+                    }) ?? throw new InvalidOperationException();
+                }
+                catch (Exception exception) when (exception is Win32Exception or InvalidOperationException or IOException)
+                {
+                    Console.Error.WriteLine(Text("GameLaunchFailed"));
+                    return 1;
+                }
 
-            Console.WriteLine(Text("GameStarted"));
-            var policy = ReadSettings<GuardPolicy>(Path.Combine(baseDirectory, "guard-policy.json")) ?? GuardPolicy.CreateDefault();
-            var logPath = Path.Combine(Path.GetDirectoryName(LauncherBootstrapService.GetHealthRoot())!, "guard.log");
-            using var guard = new GameSessionGuard(policy, new GuardLogService(logPath));
-            var gameId = game.Id;
-            // The guard owns the game's process object from here on.
-            guard.Monitor(game, clientDirectory, CancellationToken.None);
-            try
-            {
-                using var running = Process.GetProcessById(gameId);
-                running.WaitForExit();
-            }
-            catch (ArgumentException)
-            {
-                // The game has already exited.
-            }
+                Console.WriteLine(Text("GameStarted"));
+                var gameId = game.Id;
+                // The guard owns the game's process object from here on.
+                guard.Monitor(game, clientDirectory, CancellationToken.None);
+                try
+                {
+                    using var running = Process.GetProcessById(gameId);
+                    running.WaitForExit();
+                }
+                catch (ArgumentException)
+                {
+                    // The game has already exited.
+                }
 
-            // The session ends at its next scan after the game has exited, writing its end entry.
-            while (guard.IsMonitoring)
-            {
-                Thread.Sleep(250);
+                // The session ends at its next scan after the game has exited, writing its end entry.
+                while (guard.IsMonitoring)
+                {
+                    Thread.Sleep(250);
+                }
             }
 
             return 0;
         }
     }
+
+    private static bool CannotPrepare(Exception exception) =>
+        exception is IOException or InvalidDataException or UnauthorizedAccessException or JsonException;
 
     private static T? ReadSettings<T>(string path)
     {

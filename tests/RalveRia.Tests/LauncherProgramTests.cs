@@ -5,9 +5,10 @@ namespace RalveRia.Tests;
 public sealed class LauncherProgramTests
 {
     [Theory]
-    [InlineData("RalveRia Launcher", 0)]
-    [InlineData("Other Launcher", 1)]
-    public async Task Launcher_StartsAndGuardsTheGameOfItsOwnClient(string premiumLauncherName, int expectedExitCode)
+    [InlineData("RalveRia Launcher", "00:00:05", 0)]
+    [InlineData("Other Launcher", "00:00:05", 1)]
+    [InlineData("RalveRia Launcher", "00:00:01", 1)]
+    public async Task Launcher_StartsAndGuardsTheGameOfItsOwnClient(string premiumLauncherName, string scanInterval, int expectedExitCode)
     {
         using var temp = new TempFolder();
         var client = Directory.CreateDirectory(temp.Combine("client")).FullName;
@@ -18,6 +19,8 @@ public sealed class LauncherProgramTests
         }
 
         File.Copy(Path.Combine(AppContext.BaseDirectory, "RalveRia Launcher"), Path.Combine(client, "RalveRia Launcher.exe"));
+        var policyPath = Path.Combine(client, "guard-policy.json");
+        File.WriteAllText(policyPath, File.ReadAllText(policyPath).Replace("\"00:00:05\"", $"\"{scanInterval}\""));
         LauncherRequirementServiceTests.WritePremium(client, premiumLauncherName);
         var start = new ProcessStartInfo(Path.Combine(client, "RalveRia Launcher.exe"))
         {
@@ -46,6 +49,7 @@ public sealed class LauncherProgramTests
         else
         {
             Assert.StartsWith("Could not prepare the launcher", await error);
+            Assert.DoesNotContain("Main.exe", output);
         }
     }
 }
