@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -81,9 +82,22 @@ public sealed class BootstrapperApplicationTests
     }
 
     [Fact]
-    public void NativeDialog_ShowsWarningsAndErrorsWithoutThrowing()
+    public async Task Bootstrapper_ShowsTheMissingLauncherDialog()
     {
-        NativeDialog.ShowWarning("Ostrzeżenie testowe");
-        NativeDialog.ShowError("Błąd testowy");
+        using var temp = new TempFolder();
+        var start = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "Contoso Updater"))
+        {
+            WorkingDirectory = Directory.CreateDirectory(temp.Combine("client")).FullName,
+            RedirectStandardError = true
+        };
+        start.Environment["MU_SUPREME_BOOTSTRAPPER_TEST_MODE"] = "1";
+        start.Environment["MU_SUPREME_BOOTSTRAPPER_TEST_STATE_ROOT"] = temp.Combine("state");
+
+        using var bootstrapper = Process.Start(start)!;
+        var error = await bootstrapper.StandardError.ReadToEndAsync();
+        await bootstrapper.WaitForExitAsync(new CancellationTokenSource(TimeSpan.FromSeconds(30)).Token);
+
+        Assert.Equal(1, bootstrapper.ExitCode);
+        Assert.Contains("SUPREME MU S6: Nie znaleziono launchera RalveRia. Zainstaluj klienta ponownie.", error);
     }
 }
