@@ -60,6 +60,10 @@ internal static class Program
             Console.Error.WriteLine(exception.Message);
             return 1;
         }
+        catch (Exception exception) when (CannotPrepare(exception))
+        {
+            return PrepareFailed(exception);
+        }
 
         using (lease)
         {

@@ -8,7 +8,9 @@ public sealed class LauncherProgramTests
     [InlineData("RalveRia Launcher", "00:00:05", 0)]
     [InlineData("Other Launcher", "00:00:05", 1)]
     [InlineData("RalveRia Launcher", "00:00:01", 1)]
-    public async Task Launcher_StartsAndGuardsTheGameOfItsOwnClient(string premiumLauncherName, string scanInterval, int expectedExitCode)
+    [InlineData("RalveRia Launcher", "00:00:05", 1, false)]
+    public async Task Launcher_StartsAndGuardsTheGameOfItsOwnClient(string premiumLauncherName, string scanInterval, int expectedExitCode,
+        bool withLauncherSettings = true)
     {
         using var temp = new TempFolder();
         var client = Directory.CreateDirectory(temp.Combine("client")).FullName;
@@ -21,6 +23,12 @@ public sealed class LauncherProgramTests
         File.Copy(Path.Combine(AppContext.BaseDirectory, "RalveRia Launcher"), Path.Combine(client, "RalveRia Launcher.exe"));
         var policyPath = Path.Combine(client, "guard-policy.json");
         File.WriteAllText(policyPath, File.ReadAllText(policyPath).Replace("\"00:00:05\"", $"\"{scanInterval}\""));
+        if (!withLauncherSettings)
+        {
+            // Without launcher.json the lease has no name, which a start outside test mode refuses.
+            File.Delete(Path.Combine(client, "launcher.json"));
+        }
+
         LauncherRequirementServiceTests.WritePremium(client, premiumLauncherName);
         var start = new ProcessStartInfo(Path.Combine(client, "RalveRia Launcher.exe"))
         {
@@ -28,7 +36,7 @@ public sealed class LauncherProgramTests
             RedirectStandardOutput = true,
             RedirectStandardError = true
         };
-        start.Environment["MU_SUPREME_BOOTSTRAPPER_TEST_MODE"] = "1";
+        start.Environment["MU_SUPREME_BOOTSTRAPPER_TEST_MODE"] = withLauncherSettings ? "1" : "0";
         start.Environment["MU_SUPREME_BOOTSTRAPPER_TEST_STATE_ROOT"] = temp.Combine("state");
         start.Environment["RALVERIA_GAME_SECONDS"] = "1";
         start.Environment["LC_ALL"] = "en_US.UTF-8";
