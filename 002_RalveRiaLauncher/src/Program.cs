@@ -41,18 +41,10 @@ internal static class Program
         }
 
         LauncherConfig config;
-        try
-        {
-            config = ReadSettings<LauncherConfig>(Path.Combine(baseDirectory, "launcher.json")) ?? new LauncherConfig();
-        }
-        catch (Exception exception) when (CannotPrepare(exception))
-        {
-            return PrepareFailed(exception);
-        }
-
         LauncherCompatibilityLease lease;
         try
         {
+            config = ReadSettings<LauncherConfig>(Path.Combine(baseDirectory, "launcher.json")) ?? new LauncherConfig();
             lease = LauncherCompatibilityLease.Acquire(LauncherBootstrapService.GetCompatibilityMutexName(config.LauncherMutexName));
         }
         catch (LauncherAlreadyRunningException exception)
