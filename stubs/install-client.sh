@@ -30,7 +30,7 @@ publish_launcher() { # version output-file
   local bootstrapper="$client/LauncherCore/Contoso Updater.exe"
   [[ -f $bootstrapper ]] || { echo "install-client.sh: no bootstrapper in $client" >&2; exit 1; }
   rm -rf "$work/launcher"
-  publish 002_RalveRiaLauncher "$work/launcher" -p:Version="$1" -p:BundledBootstrapperPath="$bootstrapper"
+  publish RalveRia.Launcher "$work/launcher" -p:Version="$1" -p:BundledBootstrapperPath="$bootstrapper"
   cp "$work/launcher/RalveRia Launcher" "$2"
 }
 
@@ -41,7 +41,7 @@ if [[ $# -eq 4 ]]; then
 fi
 
 mkdir -p "$client/LauncherCore"
-publish 001_RalveRiaBootstrapper "$work/bootstrapper"
+publish RalveRia.Bootstrapper "$work/bootstrapper"
 cp "$work/bootstrapper/Contoso Updater" "$client/LauncherCore/Contoso Updater.exe"
 cp "$work/bootstrapper/libuser32.dll.so" "$client/LauncherCore/"
 cp -n "$work/bootstrapper/bootstrapper.json" "$client/LauncherCore/" || true
