@@ -1,14 +1,17 @@
+using System.Text.Json.Serialization;
+using RalveRia.Launcher.Models;
+
 namespace RalveRia.Bootstrapper
 {
-    [global::System.Text.Json.Serialization.JsonSourceGenerationOptionsAttribute(PropertyNameCaseInsensitive = true, PropertyNamingPolicy = global::System.Text.Json.Serialization.JsonKnownNamingPolicy.CamelCase, WriteIndented = true)]
-    [global::System.Text.Json.Serialization.JsonSerializableAttribute(typeof(global::RalveRia.Bootstrapper.LauncherUpdateManifest))]
-    [global::System.Text.Json.Serialization.JsonSerializableAttribute(typeof(global::RalveRia.Launcher.Models.PatchManifestSignatureBundle))]
-    [global::System.Text.Json.Serialization.JsonSerializableAttribute(typeof(global::RalveRia.Bootstrapper.LauncherUpdateState))]
-    [global::System.Text.Json.Serialization.JsonSerializableAttribute(typeof(global::RalveRia.Bootstrapper.InstalledLauncherIdentity))]
-    [global::System.Text.Json.Serialization.JsonSerializableAttribute(typeof(global::RalveRia.Bootstrapper.PendingLauncherUpdate))]
-    [global::System.Text.Json.Serialization.JsonSerializableAttribute(typeof(global::RalveRia.Bootstrapper.LastKnownGoodLauncher))]
-    [global::System.Text.Json.Serialization.JsonSerializableAttribute(typeof(global::RalveRia.Bootstrapper.BootstrapperSettings))]
-    internal partial class BootstrapperJsonContext : global::System.Text.Json.Serialization.JsonSerializerContext
+    [JsonSourceGenerationOptions(PropertyNameCaseInsensitive = true, PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase, WriteIndented = true)]
+    [JsonSerializable(typeof(LauncherUpdateManifest))]
+    [JsonSerializable(typeof(PatchManifestSignatureBundle))]
+    [JsonSerializable(typeof(LauncherUpdateState))]
+    [JsonSerializable(typeof(InstalledLauncherIdentity))]
+    [JsonSerializable(typeof(PendingLauncherUpdate))]
+    [JsonSerializable(typeof(LastKnownGoodLauncher))]
+    [JsonSerializable(typeof(BootstrapperSettings))]
+    internal partial class BootstrapperJsonContext : JsonSerializerContext
     {
     }
 }

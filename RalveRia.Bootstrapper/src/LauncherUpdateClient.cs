@@ -207,7 +207,7 @@ public sealed class LauncherUpdateClient
     {
         // Sizes must be between 1 byte and 256 MiB. The same cap is enforced while streaming in
         // DownloadOnceAsync.
-        if (payloadSize <= 0 || payloadSize > 268_435_456)
+        if (payloadSize <= 0 || payloadSize > ManifestVerifier.MaximumLauncherSize)
         {
             throw new ArgumentOutOfRangeException(nameof(payloadSize));
         }
@@ -279,7 +279,7 @@ public sealed class LauncherUpdateClient
                 downloaded += read;
                 // The limit is checked before hashing or writing, so the file never grows past the
                 // expected size.
-                if (downloaded > package.Manifest.File.Size || downloaded > 268_435_456)
+                if (downloaded > package.Manifest.File.Size || downloaded > ManifestVerifier.MaximumLauncherSize)
                 {
                     throw new InvalidDataException("Pobrany launcher przekroczył dozwolony rozmiar.");
                 }

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text.Json;
+using RalveRia.Launcher.Models;
 using RalveRia.Shared;
 
 namespace RalveRia.Bootstrapper
@@ -20,9 +21,9 @@ namespace RalveRia.Bootstrapper
         private const int MaximumIdentifierLength = 100;
         private const string SupportedAlgorithm = "ECDSA-P256-SHA256";
         private const string ExpectedLauncherFileName = "RalveRia Launcher.exe";
-        private const long MaximumLauncherSize = 268435456L;
+        internal const long MaximumLauncherSize = 268435456L;
 
-        private static readonly TimeSpan ClockSkew = TimeSpan.FromMinutes(10L);
+        private static readonly TimeSpan ClockSkew = TimeSpan.FromMinutes(10);
         private static readonly TimeSpan MaximumLifetime = TimeSpan.FromDays(45);
 
         public static LauncherUpdateManifest Verify(
@@ -77,7 +78,7 @@ namespace RalveRia.Bootstrapper
             ReadOnlySpan<byte> signatureBytes,
             IReadOnlyDictionary<string, string> trustedPublicKeys)
         {
-            RalveRia.Launcher.Models.PatchManifestSignatureBundle bundle;
+            PatchManifestSignatureBundle bundle;
             try
             {
                 bundle = JsonSerializer.Deserialize(signatureBytes, BootstrapperJsonContext.Default.PatchManifestSignatureBundle)
