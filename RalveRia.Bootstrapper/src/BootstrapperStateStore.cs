@@ -176,7 +176,7 @@ public sealed class BootstrapperStateStore
         {
             HighestVersion = manifest.Version,
             // Keep the newest metadata observed while preserving the release identified by
-            // HighestVersion. UpdateSession decides whether metadata for an already-recorded
+            // HighestVersion. ManifestVerifier decides whether metadata for an already-recorded
             // version is an exact idempotent repeat or a conflicting republish.
             HighestPublishedAtUtc = manifest.PublishedAtUtc,
             ReleaseId = manifest.ReleaseId,

@@ -684,8 +684,7 @@ public sealed class LauncherInstaller
         {
             current = Path.Combine(current, segment);
             // Segments that do not exist yet are skipped, so a path still to be created can pass.
-            var exists = File.Exists(current) || Directory.Exists(current);
-            if (!exists)
+            if (!File.Exists(current) && !Directory.Exists(current))
             {
                 continue;
             }
@@ -822,8 +821,7 @@ public sealed class LauncherInstaller
                      StringSplitOptions.RemoveEmptyEntries))
         {
             current = Path.Combine(current, segment);
-            var exists = File.Exists(current) || Directory.Exists(current);
-            if (!exists)
+            if (!File.Exists(current) && !Directory.Exists(current))
             {
                 continue;
             }

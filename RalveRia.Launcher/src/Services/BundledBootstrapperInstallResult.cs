@@ -12,10 +12,10 @@ public sealed record BundledBootstrapperInstallResult(
 {
     /// <summary>True when a failure should remain visibly advisory for local use.</summary>
     public bool RequiresWarning =>
-        this.Status is BundledBootstrapperInstallStatus.Missing or BundledBootstrapperInstallStatus.Incompatible;
+        Status is BundledBootstrapperInstallStatus.Missing or BundledBootstrapperInstallStatus.Incompatible;
 
     /// <summary>True only when the exact path has an authentic version and fixed non-executing hash.</summary>
     public bool AllowsTrustedHandOff =>
-        this.Status is BundledBootstrapperInstallStatus.Verified or BundledBootstrapperInstallStatus.ReplacedVerified
-        && this.TrustedSha256 is { Length: 64 };
+        Status is BundledBootstrapperInstallStatus.Verified or BundledBootstrapperInstallStatus.ReplacedVerified
+        && TrustedSha256 is { Length: 64 };
 }

@@ -29,8 +29,8 @@ public sealed class LauncherCompatibilityLease : IDisposable
             throw new InvalidDataException("The launcher compatibility name is not configured.");
         }
 
-        var mutex = new Mutex(true, mutexName, out bool createdOrAbandoned);
-        if (!createdOrAbandoned)
+        var mutex = new Mutex(true, mutexName, out bool createdNew);
+        if (!createdNew)
         {
             mutex.Dispose();
             throw new LauncherAlreadyRunningException();

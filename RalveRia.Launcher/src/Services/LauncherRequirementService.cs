@@ -46,7 +46,7 @@ public static class LauncherRequirementService
         // name at 33–64 in a 65-byte header.
         var format = file.Length switch
         {
-            LegacyPremiumSize => new PremiumFormat("Legacy", LegacyDecodeKey, 1, new int?(), HeaderSize: 33),
+            LegacyPremiumSize => new PremiumFormat("Legacy", LegacyDecodeKey, 1, null, HeaderSize: 33),
             CurrentPremiumSize => new PremiumFormat("Current", CurrentDecodeKey, 33, 1, HeaderSize: 65),
             _ => throw new InvalidDataException("The protected client configuration has an unexpected size.")
         };
@@ -76,7 +76,7 @@ public static class LauncherRequirementService
             throw new InvalidDataException("The launcher compatibility name is not configured.");
         }
 
-        var requirement = Read(System.IO.Path.Combine(clientDirectory, "main.premium"));
+        var requirement = Read(Path.Combine(clientDirectory, "main.premium"));
         if (requirement.LauncherType != RequiredLauncherType ||
             !string.Equals(requirement.LauncherName, expectedLauncherName, StringComparison.Ordinal))
         {

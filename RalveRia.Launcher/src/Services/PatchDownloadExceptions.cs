@@ -8,6 +8,6 @@ using System.Net.Http;
 namespace RalveRia.Launcher.Services;
 
 public sealed class PatchDownloadException(string message, Exception? innerException = null)
-    : HttpRequestException(message, innerException!);
+    : HttpRequestException(message, innerException);
 
 public sealed class PatchPayloadIntegrityException(string message) : Exception(message);
